@@ -1,0 +1,4 @@
+USE [TCDB]
+GO
+UPDATE Version SET Major = 2025, Revision = 0
+GO
