@@ -185,7 +185,10 @@ class Session(socketserver.BaseRequestHandler):
         pos = struct.unpack_from('<I', data)[0]
         if data[pos:pos + 4] != b'\xff\xff\x0a\x00':
             return error('Only sp_executesql is supported here.') + done(0xFE, 0x02)
-        params = rpc_parameters(data, pos + 6)
+        try:
+            params = rpc_parameters(data, pos + 6)
+        except sqlite3.Error as e:
+            return error(str(e)) + done(0xFE, 0x02)
         return self.run(params[0][1], {name.lstrip('@'): value for name, value in params[2:]}, 0xFF, 0xFE)
 
     def run(self, sql, params, inner, final):
