@@ -14,7 +14,7 @@ namespace System.ServiceProcess
 		Running
 	}
 
-	public class ServiceController
+	public class ServiceController : System.ComponentModel.Component
 	{
 		private string serviceName;
 

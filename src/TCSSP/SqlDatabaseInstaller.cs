@@ -552,29 +552,30 @@ namespace TCSSP
 		{
 			try
 			{
-				ServiceController svcController = new ServiceController("MSSQL$" + InstanceName);
-
-				if (svcController.Status != ServiceControllerStatus.Running)
+				using (ServiceController svcController = new ServiceController("MSSQL$" + InstanceName))
 				{
-					svcController.Start();
-
-					DateTime startTime = DateTime.Now;
-					while ((DateTime.Now - startTime).TotalSeconds <= ServiceWaitTime)
-					{
-						Thread.Sleep(2000);
-						svcController.Refresh();
-
-						if (svcController.Status == ServiceControllerStatus.Running)
-						{
-							break;
-						}
-					}
-
-					// Checked once more after the loop, since the wait can run out between polls.
-					svcController.Refresh();
 					if (svcController.Status != ServiceControllerStatus.Running)
 					{
-						throw new Exception("MSSQL Server takes too long to start");
+						svcController.Start();
+
+						DateTime startTime = DateTime.Now;
+						while ((DateTime.Now - startTime).TotalSeconds <= ServiceWaitTime)
+						{
+							Thread.Sleep(2000);
+							svcController.Refresh();
+
+							if (svcController.Status == ServiceControllerStatus.Running)
+							{
+								break;
+							}
+						}
+
+						// Checked once more after the loop, since the wait can run out between polls.
+						svcController.Refresh();
+						if (svcController.Status != ServiceControllerStatus.Running)
+						{
+							throw new Exception("MSSQL Server takes too long to start");
+						}
 					}
 				}
 			}
