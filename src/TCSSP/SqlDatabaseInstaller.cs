@@ -392,7 +392,7 @@ namespace TCSSP
                 else if ((major == thisMajor) && (revision == 1))
                 {
                     major = thisMajor;
-                    revision = 0;
+                    revision = thisRevision;
                 }
             }
 			finally
