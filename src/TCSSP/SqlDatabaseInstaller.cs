@@ -146,7 +146,7 @@ namespace TCSSP
 
 				return 2;
 			}
-			catch (Exception ex)
+			catch
 			{ }
 
 			return 0;
@@ -223,7 +223,7 @@ namespace TCSSP
 					conn.ChangeDatabase(DatabaseName);
 				}
 
-				command = String.Format("SELECT Major FROM Version");
+				command = "SELECT Major FROM Version";
 				cmd = new SqlCommand(command, conn);
 				object obj = cmd.ExecuteScalar();
 				if (obj == null)
@@ -232,7 +232,7 @@ namespace TCSSP
 					return false;
  				}
 
-				command = String.Format("SELECT Revision FROM Version");
+				command = "SELECT Revision FROM Version";
 				cmd = new SqlCommand(command, conn);
 				object revisionObj = cmd.ExecuteScalar();
 				if (revisionObj == null)
